@@ -325,3 +325,34 @@ internal sealed class CreditsService
         }
     }
 }
+
+// The balance figures as shown. Error is empty on success; ErrorAuth marks
+// a missing or refused API key; ManagementError a refused Management key.
+internal sealed class BalanceSnapshot
+{
+    public double? Remaining;
+    public double UsageDaily, UsageWeekly, UsageMonthly, UsageTotal;
+    public bool HasManagementKey;
+    public string Error = "";
+    public bool ErrorAuth;
+    public bool ManagementError;
+}
+
+// One model of the catalogue as listed; Favorite is toggled in place by the grid.
+internal sealed class ModelRow
+{
+    public string Id = "", Name = "";
+    public double Created, ContextLength;
+    public double? InputPrice, OutputPrice;
+    public bool IsNew;
+    public bool Favorite;
+}
+
+// Which keys are set, masked, and where each comes from (Settings.Source*).
+internal sealed class KeyStatusInfo
+{
+    public bool HasApiKey;
+    public string ApiHint = "", ApiSource = "";
+    public bool HasManagement;
+    public string ManagementHint = "", ManagementSource = "";
+}

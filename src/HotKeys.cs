@@ -129,7 +129,7 @@ internal sealed class HotKeyWindow : NativeWindow, IDisposable
 
     public HotKeyWindow()
     {
-        CreateHandle(new CreateParams { Parent = HwndMessage });
+        CreateHandle(Environment.OSVersion.Platform == PlatformID.Win32NT ? new CreateParams { Parent = HwndMessage } : new CreateParams { Caption = "" });
     }
 
     // null = registered; anything else is the reason the chord is dead.

@@ -542,6 +542,7 @@ namespace OpenRouterGui
                 ForeColor = Theme.Text,
                 SelectionBackColor = Color.FromArgb(63, 77, 87),
                 SelectionForeColor = Theme.Text,
+                Font = Font,
                 Padding = new Padding(4, 0, 4, 0)
             };
 
@@ -589,7 +590,7 @@ namespace OpenRouterGui
             // Fixed column widths are scaled by the monitor DPI. For example, at 144 DPI the
             // factor is 1.5 and the star column becomes 78 px. Entries of 0 mark the Name and ID
             // fill columns, which size themselves.
-            double factor = DeviceDpi / 96.0;
+            double factor = ControlDpi.Of(this) / 96.0;
             int[] widths = { 52, 0, 0, 104, 128, 140 };
             for (int i = 0; i < widths.Length; i++)
             {
@@ -656,7 +657,7 @@ namespace OpenRouterGui
         {
             if (e.ColumnIndex != 0 || e.RowIndex < 0 || e.RowIndex >= _viewRows.Count) return;
             bool fav = _viewRows[e.RowIndex].Favorite;
-            var icon = Icons.Get(fav ? "star-filled" : "star", fav ? Theme.Star : Theme.Muted, Icons.Px(16, DeviceDpi));
+            var icon = Icons.Get(fav ? "star-filled" : "star", fav ? Theme.Star : Theme.Muted, Icons.Px(16, ControlDpi.Of(this)));
             if (icon == null) return;
             // Only the background, border and selection are painted before the icon. Marking the
             // event handled stops the text star from also being drawn. If the icon is unavailable,
@@ -1014,16 +1015,19 @@ namespace OpenRouterGui
         /// failed turn can be struck through afterwards.</summary>
         private (int start, int length) AppendLogBlock(string who, string text, Color whoColor, Color textColor, HorizontalAlignment align)
         {
-            // Each piece is inserted at the end with its own colour, font and alignment. Setting
-            // the selection style before SelectedText is what gives the inserted text that style.
+            // Each piece is inserted at the end, then selected and given its own colour, font and
+            // alignment. Styling the empty caret before inserting would throw in Mono's RichTextBox
+            // on an empty line.
             void Piece(string s, Color color, FontStyle style, float size)
             {
-                _log.SelectionStart = _log.TextLength;
+                int from = _log.TextLength;
+                _log.SelectionStart = from;
                 _log.SelectionLength = 0;
+                _log.SelectedText = s;
+                _log.Select(from, _log.TextLength - from);
                 _log.SelectionAlignment = align;
                 _log.SelectionColor = color;
                 _log.SelectionFont = new Font("Segoe UI", size, style);
-                _log.SelectedText = s;
             }
             if (who.Length > 0)
             {

@@ -23,19 +23,42 @@ static class NativeMethods {
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("user32.dll")] public static extern bool AllowSetForegroundWindow(int processId);
 }
+
+// Appends one timestamped line to %LOCALAPPDATA%\openRouterGUI\openRouterGUI.log.
+// Called from catch blocks, threads and the unhandled-exception handler, so it never throws.
+static class Log {
+    static readonly object Gate = new object();
+
+    public static void Write(string message) {
+        try {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "openRouterGUI");
+            Directory.CreateDirectory(dir);
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)
+                + " " + message + Environment.NewLine;
+            lock (Gate) File.AppendAllText(Path.Combine(dir, "openRouterGUI.log"), line, new System.Text.UTF8Encoding(false));
+        } catch { }
+    }
+}
+
+// The console around both modes: UTF-8 output for the CLI, no console for the GUI.
+static class ConsoleHost {
+    [DllImport("kernel32.dll")] static extern bool FreeConsole();
+
+    // Returns the action that puts the previous output encoding back.
+    public static Action Prepare() {
+        System.Text.Encoding previous = Console.OutputEncoding;
+        try { Console.OutputEncoding = new System.Text.UTF8Encoding(false); } catch { }
+        return () => { try { Console.OutputEncoding = previous; } catch { } };
+    }
+
+    public static void DetachForGui() {
+        try { FreeConsole(); } catch { }
+    }
+}
+
 enum ButtonKind { Normal, Primary, Tab }
 enum ToastKind { Loading, Success, Info, Error }
 enum TextToolKind { Translate, Check, Polish }
-
-interface ISecretProtector {
-    byte[] Protect(byte[] plain);
-    byte[] Unprotect(byte[] cipher);
-}
-
-interface ISettingsStore {
-    string Get(string name);
-    void Set(string name, string value);
-}
 
 // ---------------- TrayContext ---------------------------------------------
 sealed class TrayContext : ApplicationContext {
