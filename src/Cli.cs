@@ -89,6 +89,8 @@ namespace OpenRouterGui {
     // same CreditsService as the GUI. Run returns the exit code: 0 done,
     // 1 a failure of the service, 2 a misuse.
     sealed class Cli {
+        readonly CreditsService _svc = CreditsService.CreateDefault();
+
         const string Usage =
 @"Usage: openRouterGUI <command> [flags] [args]
 
@@ -147,9 +149,9 @@ Without arguments the tray app starts.
             if (fs.Rest.Count > 0) throw new CliException(command + " takes no arguments");
         }
 
-        static int Balance(List<string> args, TextWriter stdout, TextWriter stderr) {
+        int Balance(List<string> args, TextWriter stdout, TextWriter stderr) {
             NoArgs(new FlagSet(), args, "balance");
-            BalanceSnapshot snap = CreditsService.CreateDefault().RefreshBalanceAsync().GetAwaiter().GetResult();
+            BalanceSnapshot snap = _svc.RefreshBalanceAsync().GetAwaiter().GetResult();
             if (snap.Error.Length > 0) {
                 stderr.WriteLine("openRouterGUI: " + snap.Error);
                 return 1;
@@ -167,9 +169,9 @@ Without arguments the tray app starts.
             return 0;
         }
 
-        static int Models(List<string> args, TextWriter stdout) {
+        int Models(List<string> args, TextWriter stdout) {
             NoArgs(new FlagSet(), args, "models");
-            List<ModelRow> rows = CreditsService.CreateDefault().ListModelsAsync().GetAwaiter().GetResult();
+            List<ModelRow> rows = _svc.ListModelsAsync().GetAwaiter().GetResult();
             int idWidth = rows.Select(r => r.Id.Length).DefaultIfEmpty(0).Max();
             int nameWidth = rows.Select(r => r.Name.Length).DefaultIfEmpty(0).Max();
             foreach (ModelRow r in rows) {
@@ -183,25 +185,25 @@ Without arguments the tray app starts.
             return 0;
         }
 
-        static int NewModels(List<string> args, TextWriter stdout) {
+        int NewModels(List<string> args, TextWriter stdout) {
             NoArgs(new FlagSet(), args, "new-models");
-            foreach (string name in CreditsService.CreateDefault().CheckNewModelsAsync().GetAwaiter().GetResult())
+            foreach (string name in _svc.CheckNewModelsAsync().GetAwaiter().GetResult())
                 stdout.WriteLine(name);
             return 0;
         }
 
-        static int Favorite(List<string> args, TextWriter stdout) {
+        int Favorite(List<string> args, TextWriter stdout) {
             bool remove = false;
             var fs = new FlagSet();
             fs.Bool("remove", v => remove = v);
             fs.Parse(args);
             if (fs.Rest.Count != 1) throw new CliException("favorite needs exactly one MODEL_ID");
-            CreditsService.CreateDefault().SetFavorite(fs.Rest[0], !remove);
+            _svc.SetFavorite(fs.Rest[0], !remove);
             stdout.WriteLine((remove ? "removed from favorites: " : "added to favorites: ") + fs.Rest[0]);
             return 0;
         }
 
-        static int Chat(List<string> args, TextWriter stdout) {
+        int Chat(List<string> args, TextWriter stdout) {
             string model = "", system = "", temperature = null;
             var fs = new FlagSet();
             fs.String("model", v => model = v);
@@ -215,24 +217,23 @@ Without arguments the tray app starts.
                 temp = t;
             }
             var messages = new List<ChatMessage> { new ChatMessage("user", string.Join(" ", fs.Rest)) };
-            string reply = CreditsService.CreateDefault().SendChatAsync(model, messages, system, temp).GetAwaiter().GetResult();
+            string reply = _svc.SendChatAsync(model, messages, system, temp).GetAwaiter().GetResult();
             stdout.WriteLine(reply);
             return 0;
         }
 
-        static int Key(List<string> args, TextWriter stdout) {
+        int Key(List<string> args, TextWriter stdout) {
             string api = null, management = null;
             var fs = new FlagSet();
             fs.String("api", v => api = v);
             fs.String("management", v => management = v);
             NoArgs(fs, args, "key");
-            CreditsService svc = CreditsService.CreateDefault();
             if (api != null) {
                 if (api.Trim().Length == 0) throw new CliException("-api needs a key");
-                svc.SaveApiKey(api);
+                _svc.SaveApiKey(api);
             }
-            if (management != null) svc.SaveManagementKey(management);
-            KeyStatusInfo info = svc.KeyStatus();
+            if (management != null) _svc.SaveManagementKey(management);
+            KeyStatusInfo info = _svc.KeyStatus();
             stdout.WriteLine("API key         " + (info.HasApiKey ? info.ApiHint + " (" + info.ApiSource + ")" : "not set"));
             stdout.WriteLine("Management key  " + (info.HasManagement ? info.ManagementHint + " (" + info.ManagementSource + ")" : "not set"));
             return 0;

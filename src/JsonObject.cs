@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -87,9 +86,8 @@ internal static class Json
             case JsonObject members:
                 WriteMembers(sb, members);
                 break;
-            case IDictionary dictionary:
-                WriteMembers(sb, dictionary.Cast<DictionaryEntry>()
-                    .Select(e => new KeyValuePair<string, object>(Convert.ToString(e.Key, CultureInfo.InvariantCulture), e.Value)));
+            case IDictionary<string, object> dictionary:
+                WriteMembers(sb, dictionary);
                 break;
             case IEnumerable items:
                 sb.Append('[');
