@@ -23,6 +23,9 @@ static class NativeMethods {
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("user32.dll")] public static extern bool AllowSetForegroundWindow(int processId);
 }
+enum ButtonKind { Normal, Primary, Tab }
+enum ToastKind { Loading, Success, Info, Error }
+enum TextToolKind { Translate, Check, Polish }
 
 // Appends one timestamped line to %LOCALAPPDATA%\openRouterGUI\openRouterGUI.log.
 // Called from catch blocks, threads and the unhandled-exception handler, so it never throws.
@@ -55,10 +58,6 @@ static class ConsoleHost {
         try { FreeConsole(); } catch { }
     }
 }
-
-enum ButtonKind { Normal, Primary, Tab }
-enum ToastKind { Loading, Success, Info, Error }
-enum TextToolKind { Translate, Check, Polish }
 
 // ---------------- TrayContext ---------------------------------------------
 sealed class TrayContext : ApplicationContext {
