@@ -51,7 +51,6 @@ internal static class Json
             case long l: return l;
             case decimal m: return (double)m;
             case double d: return d;
-            case float f: return f;
             default: return null;
         }
     }
@@ -79,9 +78,6 @@ internal static class Json
                 break;
             case double d:
                 sb.Append(Format.FormatDouble(d));
-                break;
-            case float f:
-                sb.Append(Format.FormatDouble(f));
                 break;
             case JsonObject members:
                 WriteMembers(sb, members);

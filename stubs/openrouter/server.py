@@ -72,8 +72,7 @@ class Handler(BaseHTTPRequestHandler):
     state = None
 
     def log_message(self, fmt, *args):
-        if self.state.args.verbose:
-            super().log_message(fmt, *args)
+        pass
 
     def reply(self, code, doc):
         body = json.dumps(doc).encode('utf-8')
@@ -157,7 +156,6 @@ def main():
     p.add_argument('--credits', type=float, required=True, help='the account\'s total credits in dollars')
     p.add_argument('--limit', type=float, default=None, help='a spending limit on the API key in dollars')
     p.add_argument('--state', help='a file that keeps the chats\' costs between runs')
-    p.add_argument('--verbose', action='store_true')
     args = p.parse_args()
     Handler.state = State(args)
     server = ThreadingHTTPServer(('127.0.0.1', args.port), Handler)
