@@ -126,7 +126,10 @@ namespace OpenRouterGui {
                     }
                     byte[] body;
                     try {
-                        body = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                        // ReadAsByteArrayAsync takes no token, so cancelling disposes the response,
+                        // which ends a stalled body read.
+                        using (linked.Token.Register(resp.Dispose))
+                            body = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     } catch (Exception ex) when (ct.IsCancellationRequested) {
                         throw new OperationCanceledException("cancelled", ex, ct);
                     } catch (Exception ex) when (linked.IsCancellationRequested || ex is OperationCanceledException) {

@@ -76,6 +76,8 @@ namespace OpenRouterGui
         private Font _boldFont;
         private Font _smallFont;
         private Font _bigFont;
+        // The chat log's fonts, one per size and style, shared by every piece of the log.
+        private readonly Dictionary<(float, FontStyle), Font> _logFonts = new Dictionary<(float, FontStyle), Font>();
 
         public MainForm(CreditsService svc)
         {
@@ -152,6 +154,7 @@ namespace OpenRouterGui
                 if (_boldFont != null) _boldFont.Dispose();
                 if (_smallFont != null) _smallFont.Dispose();
                 if (_bigFont != null) _bigFont.Dispose();
+                foreach (Font font in _logFonts.Values) font.Dispose();
             };
         }
 
@@ -1027,7 +1030,7 @@ namespace OpenRouterGui
                 _log.Select(from, _log.TextLength - from);
                 _log.SelectionAlignment = align;
                 _log.SelectionColor = color;
-                _log.SelectionFont = new Font("Segoe UI", size, style);
+                _log.SelectionFont = LogFont(size, style);
             }
             if (who.Length > 0)
             {
@@ -1046,6 +1049,15 @@ namespace OpenRouterGui
             return (start, length);
         }
 
+        private Font LogFont(float size, FontStyle style)
+        {
+            if (!_logFonts.TryGetValue((size, style), out Font font))
+            {
+                _logFonts[(size, style)] = font = new Font("Segoe UI", size, style);
+            }
+            return font;
+        }
+
         /// <summary>
         /// The saved range can become stale when the log is cleared meanwhile. Any selection error
         /// is only logged.
@@ -1056,7 +1068,7 @@ namespace OpenRouterGui
             {
                 _log.Select(start, length);
                 _log.SelectionColor = Theme.Muted;
-                _log.SelectionFont = new Font("Segoe UI", 9.5F, FontStyle.Strikeout);
+                _log.SelectionFont = LogFont(9.5F, FontStyle.Strikeout);
                 // The selection is collapsed at the end so later appends keep their own style.
                 _log.SelectionStart = _log.TextLength;
                 _log.SelectionLength = 0;

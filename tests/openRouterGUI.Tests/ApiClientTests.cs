@@ -1,4 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using OpenRouterGui;
 using Xunit;
@@ -45,6 +50,25 @@ public class ApiClientTests
             url = server.BaseUrl;
         var ex = await Assert.ThrowsAsync<ApiException>(() => new ApiClient(url).FetchModelsAsync());
         Assert.StartsWith("could not reach OpenRouter", ex.Message);
+
+        // Headers arrive and the body stalls: the request timeout still ends the call.
+        var stall = new TcpListener(IPAddress.Loopback, 0);
+        stall.Start();
+        using var release = new ManualResetEventSlim();
+        _ = Task.Run(() =>
+        {
+            using var socket = stall.AcceptSocket();
+            socket.Receive(new byte[4096]);
+            socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{"));
+            release.Wait(30000);
+        });
+        var client = new ApiClient("http://127.0.0.1:" + ((IPEndPoint)stall.LocalEndpoint).Port) { RequestTimeout = TimeSpan.FromSeconds(1) };
+        Task<List<ModelInfo>> call = client.FetchModelsAsync();
+        bool ended = await Task.WhenAny(call, Task.Delay(8000)) == call;
+        release.Set();
+        stall.Stop();
+        Assert.True(ended, "a stalled body outlived the request timeout");
+        Assert.Equal("could not reach OpenRouter: request timed out", (await Assert.ThrowsAsync<ApiException>(() => call)).Message);
     }
 
     [Fact]
