@@ -116,9 +116,9 @@ internal static class Identify
 
     public static string Document() => Json.WriteCompact(new JsonObject
     {
-        { "name", "openRouterGUI" },
-        { "version", "2.1.0" },
-        { "description", "OpenRouter credits, models, chat and text tools (CLI + GUI)" },
+        { "name", AppInfo.Name },
+        { "version", AppInfo.Version },
+        { "description", AppInfo.Description },
         { "icon", IconBase64() },
     });
 

@@ -83,7 +83,7 @@ namespace OpenRouterGui
         {
             _svc = svc;
             SuspendLayout();
-            Text = "openRouterGUI";
+            Text = AppInfo.Name;
             Font = new Font("Segoe UI", 9F);
             BackColor = Theme.Bg;
             ForeColor = Theme.Text;
@@ -269,7 +269,7 @@ namespace OpenRouterGui
                     e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0);
                 }
             };
-            var author = MakeLabel("openRouterGUI 2.1.0 · " + "(c) 2026 by Dorlatec".Replace("(c)", "©") + " · ", Theme.Muted, _smallFont);
+            var author = MakeLabel(AppInfo.Name + " " + AppInfo.Version + " · " + AppInfo.CopyrightHolder.Replace("(c)", "©") + " · ", Theme.Muted, _smallFont);
             var link = new LinkLabel
             {
                 Text = "https://apps.example".Replace("https://", ""),

@@ -61,7 +61,7 @@ static class ConsoleHost {
 
 // ---------------- TrayContext ---------------------------------------------
 sealed class TrayContext : ApplicationContext {
-    const string Caption = "openRouterGUI";
+    const string Caption = AppInfo.Name;
     readonly CreditsService _svc;
     readonly MainForm _form;
     readonly TextToolForm _tools;
@@ -98,7 +98,7 @@ sealed class TrayContext : ApplicationContext {
         Color iconColor = Color.FromArgb(48, 48, 48);
 
         _menu = new ContextMenuStrip();
-        _menu.Items.Add(new ToolStripMenuItem("openRouterGUI 2.1.0") { Enabled = false });
+        _menu.Items.Add(new ToolStripMenuItem(AppInfo.Name + " " + AppInfo.Version) { Enabled = false });
         _menu.Items.Add(Entry("Show openRouterGUI", "wallet", (s, e) => _form.ShowAndActivate(), iconColor, iconPx));
         _menu.Items.Add(Entry("Refresh balance", "refresh-cw",
             async (s, e) => await _form.RefreshBalanceAsync(), iconColor, iconPx));
