@@ -302,8 +302,8 @@ internal sealed class HotKeyBox : TextBox
 
         // The key event carries no Windows-key flag, so it is read through
         // the left and right Windows virtual keys.
-        bool win = (GetKeyState(0x5B) & 0x8000) != 0
-                   || (GetKeyState(0x5C) & 0x8000) != 0;
+        bool win = (GetKeyState((int)Keys.LWin) & 0x8000) != 0
+                   || (GetKeyState((int)Keys.RWin) & 0x8000) != 0;
         uint mods = (e.Control ? HotKeySpec.ModControl : 0)
                     | (e.Alt ? HotKeySpec.ModAlt : 0)
                     | (e.Shift ? HotKeySpec.ModShift : 0)

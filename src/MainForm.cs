@@ -1271,10 +1271,10 @@ namespace OpenRouterGui
             _keyChip.ForeColor = info.HasApiKey ? Theme.Ok : Theme.Danger;
             _apiHint.Text = !info.HasApiKey
                 ? ""
-                : (info.ApiSource == "environment" ? "set by environment variable (OPENROUTER_API_KEY): " + info.ApiHint : "stored: " + info.ApiHint);
+                : (info.ApiSource == Settings.SourceEnvironment ? "set by environment variable (OPENROUTER_API_KEY): " + info.ApiHint : "stored: " + info.ApiHint);
             if (info.HasManagement)
             {
-                _mgmtHint.Text = info.ManagementSource == "environment" ? "set by environment variable (OPENROUTER_MANAGEMENT_KEY): " + info.ManagementHint : "stored: " + info.ManagementHint;
+                _mgmtHint.Text = info.ManagementSource == Settings.SourceEnvironment ? "set by environment variable (OPENROUTER_MANAGEMENT_KEY): " + info.ManagementHint : "stored: " + info.ManagementHint;
             }
             else
             {
