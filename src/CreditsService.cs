@@ -164,7 +164,7 @@ internal sealed class CreditsService
         => new HashSet<string>(models.Where(m => m.Id.Length > 0).Select(m => m.Id), StringComparer.Ordinal);
 
     // The catalogue with the stored marks, leaving the marks untouched.
-    public async System.Threading.Tasks.Task<System.Collections.Generic.List<ModelRow>> PeekModelsAsync()
+    public async System.Threading.Tasks.Task<List<ModelRow>> PeekModelsAsync()
     {
         var models = await _api.FetchModelsAsync().ConfigureAwait(false);
         lock (_st.Gate)
@@ -177,7 +177,7 @@ internal sealed class CreditsService
 
     // The catalogue with the stored marks; the pending new-model marks are
     // cleared and every listed model is remembered as seen.
-    public async System.Threading.Tasks.Task<System.Collections.Generic.List<ModelRow>> ListModelsAsync()
+    public async System.Threading.Tasks.Task<List<ModelRow>> ListModelsAsync()
     {
         var models = await _api.FetchModelsAsync().ConfigureAwait(false);
         lock (_st.Gate)
@@ -194,10 +194,10 @@ internal sealed class CreditsService
     // The names of models not seen before, which are also added to the
     // pending marks. With nothing seen yet, the catalogue is only recorded.
     // A failed request reports nothing and changes nothing.
-    public async System.Threading.Tasks.Task<System.Collections.Generic.List<string>> CheckNewModelsAsync()
+    public async System.Threading.Tasks.Task<List<string>> CheckNewModelsAsync()
     {
-        var names = new System.Collections.Generic.List<string>();
-        System.Collections.Generic.List<ModelInfo> models;
+        var names = new List<string>();
+        List<ModelInfo> models;
         try
         {
             models = await _api.FetchModelsAsync().ConfigureAwait(false);
@@ -250,7 +250,7 @@ internal sealed class CreditsService
     // MaxChatHistory messages are sent, starting at a user message.
     public async System.Threading.Tasks.Task<string> SendChatAsync(
         string modelId,
-        System.Collections.Generic.IList<ChatMessage> messages,
+        IList<ChatMessage> messages,
         string system = null,
         double? temperature = null,
         System.Threading.CancellationToken ct = default)

@@ -75,13 +75,12 @@ internal static class Format
     {
         if (string.IsNullOrEmpty(key))
             return "";
-        string v = key;
         // Short keys are masked entirely, so no characters are revealed.
-        if (v.Length <= 12)
-            return new string('*', v.Length);
+        if (key.Length <= 12)
+            return new string('*', key.Length);
         // Longer keys show the first 8 and last 4 characters, e.g. a 40-character key shows 12 of
         // them.
-        return v.Substring(0, 8) + "..." + v.Substring(v.Length - 4);
+        return key.Substring(0, 8) + "..." + key.Substring(key.Length - 4);
     }
 
     // A per-token price string as the price per million tokens. Empty,

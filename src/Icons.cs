@@ -105,7 +105,7 @@ internal static class Identify
 {
     public static string IconBase64()
     {
-        using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("menuicon.png");
+        using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("menuicon.png");
         // A missing resource yields an empty icon field rather than an error.
         if (stream == null)
             return "";

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
@@ -124,7 +125,7 @@ sealed class TrayContext : ApplicationContext {
             Dictionary<TextToolKind, string> failures = _hotkeys.Apply(cfg);
             _form.ShowToolHotkeys(cfg, failures);
             if (failures.Count > 0) {
-                string detail = string.Join("; ", System.Linq.Enumerable.Select(failures,
+                string detail = string.Join("; ", failures.Select(
                     f => TextToolKinds.Title(f.Key) + ": " + f.Value));
                 Log.Write("hotkeys not registered: " + detail);
                 try { _toast.ShowToast(ToastKind.Error, Caption, "Hotkey not registered", detail, 8000); }
@@ -170,7 +171,7 @@ sealed class TrayContext : ApplicationContext {
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)) {
                 if (s == null) return;
                 using (Bitmap bmp = new Bitmap(s)) {
-                    Size size = System.Windows.Forms.SystemInformation.SmallIconSize;
+                    Size size = SystemInformation.SmallIconSize;
                     using (Bitmap small = new Bitmap(bmp, size)) {
                         // GetHicon creates an unmanaged handle that Icon.FromHandle does not own.
                         // The icon is cloned first so it stays valid after DestroyIcon frees the
@@ -253,7 +254,7 @@ sealed class TrayContext : ApplicationContext {
             _form.MarkModelsStale(fresh);
             // At most three names are listed. For 5 new models the text reads "5 new OpenRouter
             // models: a, b, c and 2 more".
-            string names = string.Join(", ", System.Linq.Enumerable.Take(fresh, 3));
+            string names = string.Join(", ", fresh.Take(3));
             string more = fresh.Count > 3 ? " and " + (fresh.Count - 3) + " more" : "";
             string body = fresh.Count + " new OpenRouter model" + (fresh.Count == 1 ? "" : "s") + ": " + names + more;
             try { _toast.ShowToast(ToastKind.Info, Caption, "New models", body, 8000); }
